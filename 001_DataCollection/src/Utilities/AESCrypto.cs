@@ -1,0 +1,78 @@
+using System;
+using System.Security.Cryptography;
+using Logging;
+
+namespace DataCollection.Utilities
+{
+    public class AESCrypto : IDisposable
+    {
+        private RijndaelManaged _rijndael;
+        private string keystring = "<AES_KEY_BASE64>";
+        private string ivstring = "<AES_IV_BASE64>";
+
+        public AESCrypto()
+        {
+            //Create Rijndael  
+            _rijndael = new RijndaelManaged();
+            _rijndael.Key = Convert.FromBase64String(keystring);
+            _rijndael.IV = Convert.FromBase64String(ivstring);
+        }
+
+        public byte[] Encrypt(byte[] plainBytes)
+        {
+            Logger.Log(Logger.LogSeverity.Info, "Encrypt begin");
+
+            byte[] retBytes = null;
+            
+            try
+            {
+                if (plainBytes == null || plainBytes.Length == 0)
+                {
+                    Logger.Log(Logger.LogSeverity.Error, "Encrypt, Invalid plain bytes, return");
+                    return null;
+                }
+
+                retBytes = 
+                    _rijndael.CreateEncryptor().TransformFinalBlock(
+                        plainBytes, 0, plainBytes.Length);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(Logger.LogSeverity.Error, "Encrypt has exception: " + ex.Message);
+            }
+
+            Logger.Log(Logger.LogSeverity.Info, "Encrypt end");
+            return retBytes;
+        }
+
+        public byte[] Decrypt(byte[] cipherBytes)
+        {
+            Logger.Log(Logger.LogSeverity.Info, "Decrypt begin");
+            byte[] retBytes = null;
+
+            try
+            {
+                if (cipherBytes == null || cipherBytes.Length == 0)
+                {
+                    Logger.Log(Logger.LogSeverity.Error, "Decrypt, Invalid cipher bytes, return");
+                    return null;
+                }
+
+                retBytes = _rijndael.CreateDecryptor().TransformFinalBlock(
+                    cipherBytes, 0, cipherBytes.Length);
+            }
+            catch (Exception ex)
+            {
+                Logger.Log(Logger.LogSeverity.Error, "Decrypt has exception: " + ex.Message);
+            }
+
+            Logger.Log(Logger.LogSeverity.Info, "Decrypt end");
+            return retBytes;
+        }
+
+        public void Dispose()
+        {
+            _rijndael?.Dispose();
+        }
+    }
+}
