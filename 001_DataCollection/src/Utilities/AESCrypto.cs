@@ -7,8 +7,8 @@ namespace DataCollection.Utilities
     public class AESCrypto : IDisposable
     {
         private RijndaelManaged _rijndael;
-        private string keystring = "<AES_KEY_BASE64>";
-        private string ivstring = "<AES_IV_BASE64>";
+        private string keystring = "o2x2AVScnUhj0tpqJFUXOlU6PJkZ6HhGQ4tsJSfDyWI=";
+        private string ivstring = "3JD2UUBfK9CQcoOp6oCx4g==";
 
         public AESCrypto()
         {
