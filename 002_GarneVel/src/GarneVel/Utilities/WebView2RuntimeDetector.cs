@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using Evritra.VantageService.Utilities;
 using System;
 using Microsoft.Web.WebView2.Core;

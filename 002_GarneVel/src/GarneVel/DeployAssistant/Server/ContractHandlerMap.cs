@@ -91,12 +91,12 @@ namespace GarneVel.DeployAssistant.Server
         private static bool _deployResult;
         private static ExceptionReport _lastException;
 
-        internal static Response ReportException(string payload, Action<Response> progresscallback)
+        internal static Response ReportException(string payload, Action<Response> progresscallback = null)
         {
             _lastException = ExceptionReport.FromJson(payload);
             return new Response { ErrorCode = 0, ErrorDesc = "Succeed", Type = ResponseType.Result };
         }
-        internal static Response ReportProgress(string payload, Action<Response> progresscallback)
+        internal static Response ReportProgress(string payload, Action<Response> progresscallback = null)
         {
             try
             {

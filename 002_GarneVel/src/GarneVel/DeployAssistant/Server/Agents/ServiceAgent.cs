@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using GarneVel.DeployAssistant.Contract;
 using Evritra.VantageService.Utilities.Contract;
 using Evritra.VantageService.Utilities.LogUtil;

@@ -1,3 +1,4 @@
+using LogUtil = Evritra.VantageService.Utilities.LogUtil;
 using System;
 using GarneVel.DeployAssistant.Utils;
 using Evritra.VantageService.Utilities;

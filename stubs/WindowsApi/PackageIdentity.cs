@@ -1,0 +1,56 @@
+// Stand-in for Windows app packaging: a process has a package identity when its environment
+// holds PACKAGE_FAMILY_NAME. No package manager runs here.
+using System;
+using System.IO;
+using System.Linq;
+
+namespace Evritra.VantageService.Utilities.WinRTHelper
+{
+    public static class WinRtUtil
+    {
+        public const string PackageFamilyNameVariable = "PACKAGE_FAMILY_NAME";
+
+        public static bool IsInAppContainer =>
+            !string.IsNullOrEmpty(Environment.GetEnvironmentVariable(PackageFamilyNameVariable));
+
+        /// <summary>
+        /// The package family name of another process, read from its environment; null when it
+        /// has none.
+        /// </summary>
+        public static string GetPackageFamilyName(uint pid)
+        {
+            var prefix = PackageFamilyNameVariable + "=";
+            var entry = File.ReadAllText($"/proc/{pid}/environ").Split('\0')
+                .FirstOrDefault(e => e.StartsWith(prefix, StringComparison.Ordinal));
+            return string.IsNullOrEmpty(entry?.Substring(prefix.Length)) ? null : entry.Substring(prefix.Length);
+        }
+    }
+}
+
+namespace Windows.ApplicationModel
+{
+    public class PackageUninstallingEventArgs
+    {
+    }
+
+    public class PackageUpdatingEventArgs
+    {
+    }
+
+    /// <summary>
+    /// Nothing installs or updates packages here, so its events are never raised.
+    /// </summary>
+    public class PackageCatalog
+    {
+        public static PackageCatalog OpenForCurrentPackage() => new PackageCatalog();
+
+        public event Windows.Foundation.TypedEventHandler<PackageCatalog, PackageUninstallingEventArgs> PackageUninstalling;
+
+        public event Windows.Foundation.TypedEventHandler<PackageCatalog, PackageUpdatingEventArgs> PackageUpdating;
+    }
+}
+
+namespace Windows.Foundation
+{
+    public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
+}
