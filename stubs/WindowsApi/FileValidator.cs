@@ -18,7 +18,9 @@ namespace CertificateValidation
             try
             {
                 var signature = new AuthenticodeDeformatter(path);
-                return signature.IsTrusted() ? TrustStatus.IsAuthenticodeTrust : TrustStatus.NotTrusted;
+                // IsTrusted judges the chain alone; Reason 2 tells that the file's hash no longer
+                // matches the signed one.
+                return signature.IsTrusted() && signature.Reason == 0 ? TrustStatus.IsAuthenticodeTrust : TrustStatus.NotTrusted;
             }
             catch (Exception)
             {

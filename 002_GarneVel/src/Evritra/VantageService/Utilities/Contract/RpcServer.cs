@@ -24,6 +24,7 @@ namespace Evritra.VantageService.Utilities.Contract
         private readonly string _endpoint;
         private NamedPipeServerStream _listener;
         private volatile bool _stopped;
+        private int _serving;
 
         public RpcServer(string endpoint)
         {
@@ -49,10 +50,24 @@ namespace Evritra.VantageService.Utilities.Contract
             return true;
         }
 
+        /// <summary>
+        /// Stops listening, giving requests still being served up to 3 seconds to answer.
+        /// </summary>
         public void Stop()
         {
             _stopped = true;
-            _listener?.Dispose();
+            try
+            {
+                // A last connection wakes the listening thread, which then ends.
+                using (var wake = new NamedPipeClientStream(".", _endpoint, PipeDirection.InOut))
+                {
+                    wake.Connect(100);
+                }
+            }
+            catch (Exception)
+            {
+            }
+            SpinWait.SpinUntil(() => Volatile.Read(ref _serving) == 0, 3000);
         }
 
         /// <summary>
@@ -86,6 +101,11 @@ namespace Evritra.VantageService.Utilities.Contract
                 try
                 {
                     pipe.WaitForConnection();
+                    if (_stopped)
+                    {
+                        pipe.Dispose();
+                        return;
+                    }
                     _listener = NewPipe();
                 }
                 catch (Exception)
@@ -103,8 +123,9 @@ namespace Evritra.VantageService.Utilities.Contract
             }
         }
 
-        private static void Serve(NamedPipeServerStream pipe, RequestHandler handler)
+        private void Serve(NamedPipeServerStream pipe, RequestHandler handler)
         {
+            Interlocked.Increment(ref _serving);
             using (pipe)
             {
                 try
@@ -124,6 +145,7 @@ namespace Evritra.VantageService.Utilities.Contract
                 finally
                 {
                     _current = null;
+                    Interlocked.Decrement(ref _serving);
                 }
             }
         }
