@@ -37,6 +37,46 @@ namespace GarneVel.DeployAssistant.Tests
             }
         }
 
+        [Fact]
+        public void MissingRootCertificatesAreInstalledFirst()
+        {
+            // Mono's LocalMachine Root store is this folder; the listed roots are moved aside.
+            const string store = "/usr/share/.mono/certs/Trust";
+            var listed = new[] { "0563B8630D62D75ABBC8AB1E4BDFB5A899B24D43", "5FB7EE0633E259DBAD0C4C9AE6D38F1A61C7DC25",
+                "A14B48D943EE0A0E40904F3CE0A4C09193515D3F", "7E04DE896A3E666D00E687D33FFAD93BE83D349E",
+                "DDFB16CD4931C973A2037D3FC83A4D7D775D05E4", "843573112A3B319344E5E4ECABC9F26C7CD54D07",
+                "5EEED86FA37C675230642F55C84DDBF67CD33C80" };
+            var moved = Directory.GetFiles(store, "*.cer")
+                .Where(f => listed.Contains(new System.Security.Cryptography.X509Certificates.X509Certificate2(f).Thumbprint))
+                .ToDictionary(f => f, File.ReadAllBytes);
+            using (var deployment = new Deployment())
+            {
+                try
+                {
+                    foreach (var file in moved.Keys)
+                    {
+                        File.Delete(file);
+                    }
+                    Deployment.SetWebView2Version("131.0.2903.70");
+                    deployment.Start(Deployment.Stub("VantageService", "VantageService.exe"), "");
+                    deployment.StartServer();
+
+                    Assert.Equal("ManualSetup", Response.FromJson(deployment.Response("Get-DeploymentType")).Payload);
+                    var lines = deployment.Request("Get-Result");
+                    Assert.Contains("ExecuteRootCertInstaller", lines.First());
+                    Assert.True(Result(lines.Last().Substring(10)).Succeed);
+                    Assert.True(moved.Keys.All(File.Exists));
+                }
+                finally
+                {
+                    foreach (var file in moved.Where(m => !File.Exists(m.Key)))
+                    {
+                        File.WriteAllBytes(file.Key, file.Value);
+                    }
+                }
+            }
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
