@@ -29,6 +29,36 @@ namespace Evritra.VantageService.Utilities.WinRTHelper
 
 namespace Windows.ApplicationModel
 {
+    /// <summary>
+    /// The current process's package, known from PACKAGE_FAMILY_NAME; without it the process has
+    /// no package identity and Current throws, as on Windows.
+    /// </summary>
+    public sealed class Package
+    {
+        public static Package Current
+        {
+            get
+            {
+                if (!Evritra.VantageService.Utilities.WinRTHelper.WinRtUtil.IsInAppContainer)
+                {
+                    throw new InvalidOperationException("The process has no package identity.");
+                }
+                return new Package();
+            }
+        }
+
+        public PackageId Id { get; } = new PackageId();
+
+        public Windows.Storage.StorageFolder InstalledLocation { get; } =
+            new Windows.Storage.StorageFolder(AppDomain.CurrentDomain.BaseDirectory);
+    }
+
+    public sealed class PackageId
+    {
+        public string FamilyName { get; } =
+            Environment.GetEnvironmentVariable(Evritra.VantageService.Utilities.WinRTHelper.WinRtUtil.PackageFamilyNameVariable);
+    }
+
     public class PackageUninstallingEventArgs
     {
     }

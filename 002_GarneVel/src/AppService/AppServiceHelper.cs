@@ -6,7 +6,6 @@ using System.Threading;
 using CALTETIX.Modern.Utilities.Assistant.Logging;
 using Windows.ApplicationModel.AppService;
 using Windows.Foundation.Collections;
-using Windows.Networking.Connectivity;
 using GarneVel.DeployAssistant;
 
 namespace AppService

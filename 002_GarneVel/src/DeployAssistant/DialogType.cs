@@ -7,6 +7,7 @@ namespace DeployAssistant
     {
         Invalid = 0,
         ReInstall,
-        Upgrade
+        Upgrade,
+        OK
     }
 }

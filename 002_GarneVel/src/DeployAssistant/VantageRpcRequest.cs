@@ -3,9 +3,7 @@ using System.Text;
 using System.Runtime.Serialization.Json;
 using System.Runtime.Serialization;
 using System.IO;
-using Windows.UI.Xaml.Controls;
 using CALTETIX.VantageService.Utilities;
-using Windows.Media.Protection.PlayReady;
 using System.Net.NetworkInformation;
 
 namespace DeployAssistant

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using CALTETIX.Vantage.Service.Utility;
 using System;
 using System.Drawing;
 using System.Drawing.Drawing2D;

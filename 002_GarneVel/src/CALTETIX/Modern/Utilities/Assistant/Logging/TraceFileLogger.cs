@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.ApplicationModel.Store;
 using Windows.Storage;
 
 namespace CALTETIX.Modern.Utilities.Assistant.Logging
