@@ -16,7 +16,7 @@ namespace Logging
 
         private static readonly object SyncRoot = new object();
 
-        public static string LogFile { get; set; } =
+        public static string LogFile { get; } =
             Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DataCollection.log");
 
         public static void Log(LogSeverity severity, string message)

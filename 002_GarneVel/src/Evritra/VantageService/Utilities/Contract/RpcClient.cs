@@ -15,7 +15,7 @@ namespace Evritra.VantageService.Utilities.Contract
             _endpoint = endpoint;
         }
 
-        public int ConnectTimeout { get; set; } = 2000;
+        private const int ConnectTimeout = 2000;
 
         /// <summary>
         /// Each progress message goes to the callback first; a non-zero answer from it stops the

@@ -22,8 +22,6 @@ namespace Evritra.VantageService.Utilities.LogUtil
         private static Level _level = Level.Info;
         private static string _logFile;
 
-        public static string LogFile => _logFile;
-
         public static void Setup(string name)
         {
             var folder = Path.Combine(VantageConfigUtil.ConfigurationRoot, "Logs");
