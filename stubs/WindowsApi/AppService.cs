@@ -24,17 +24,8 @@ namespace Windows.ApplicationModel.AppService
         Failure
     }
 
-    public enum AppServiceClosedStatus
-    {
-        Completed,
-        Canceled
-    }
-
     public sealed class AppServiceResponse
     {
-        public AppServiceResponseStatus Status { get; internal set; }
-
-        public ValueSet Message { get; internal set; }
     }
 
     public sealed class AppServiceRequest
@@ -67,7 +58,6 @@ namespace Windows.ApplicationModel.AppService
 
     public sealed class AppServiceClosedEventArgs
     {
-        public AppServiceClosedStatus Status { get; internal set; }
     }
 
     public sealed class AppServiceConnection
@@ -102,10 +92,10 @@ namespace Windows.ApplicationModel.AppService
             {
                 if (Host == null)
                 {
-                    return new AppServiceResponse { Status = AppServiceResponseStatus.Failure };
+                    throw new InvalidOperationException("the connection is not open");
                 }
                 Host.Received.Add(message);
-                return new AppServiceResponse { Status = AppServiceResponseStatus.Success, Message = new ValueSet() };
+                return new AppServiceResponse();
             }));
 
         internal Task<ValueSet> Deliver(ValueSet message)
@@ -140,8 +130,6 @@ namespace Windows.ApplicationModel.AppService
         /// The messages that the connected app sent, in order.
         /// </summary>
         public BlockingCollection<ValueSet> Received { get; } = new BlockingCollection<ValueSet>();
-
-        public bool IsConnected => Connection != null;
 
         public static AppServiceHost Open(string appServiceName, string packageFamilyName) =>
             Hosts.GetOrAdd(Key(appServiceName, packageFamilyName), key => new AppServiceHost(key));
