@@ -48,8 +48,15 @@ namespace DataCollection.Tests
             Assert.Empty(DbHelper.Instance.ExecuteSqlWithQuery(_db, "SELECT * FROM missing"));
             Assert.Empty(DbHelper.Instance.ExecuteSqlWithQuery2(_db, "SELECT * FROM missing"));
             Assert.Equal(0, DbHelper.Instance.QueryDataCount(_db, "SELECT COUNT(*) FROM missing"));
-            DbHelper.Instance.ExecuteSqlNonQuery(_db, "INSERT INTO missing VALUES (1)");
             Assert.Contains("[Error] QueryDataCount has exception", File.ReadAllText(Logging.Logger.LogFile));
+        }
+
+        [Fact]
+        public void FailedWriteReachesTheCallerAndIsLogged()
+        {
+            Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() =>
+                DbHelper.Instance.ExecuteSqlNonQuery(_db, "INSERT INTO missing VALUES (1)"));
+            Assert.Contains("[Error] ExecuteSqlNonQuery has exception", File.ReadAllText(Logging.Logger.LogFile));
         }
     }
 }

@@ -49,10 +49,21 @@ namespace DeployAssistant.Tests
             {
                 var file = Directory.Exists(Path.Combine(LocalFolder, "Logs"))
                     ? Directory.GetFiles(Path.Combine(LocalFolder, "Logs")).FirstOrDefault() : null;
-                text = file == null ? string.Empty : File.ReadAllText(file);
+                text = file == null ? string.Empty : ReadShared(file);
                 return text.Contains(marker);
             }, 5000);
             return text;
+        }
+
+        /// <summary>
+        /// Reads a file that a logger may be appending to, without denying it the write.
+        /// </summary>
+        public static string ReadShared(string file)
+        {
+            using (var reader = new StreamReader(new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

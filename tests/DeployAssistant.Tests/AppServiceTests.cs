@@ -44,6 +44,21 @@ namespace DeployAssistant.Tests
         }
 
         [Fact]
+        public void RequestsAndRepliesWithManyPairsKeepEveryPair()
+        {
+            var pairs = Enumerable.Range(0, 500).ToDictionary(i => "PAIR" + i, i => i.ToString());
+            AppServiceHelper.Instance.RegistryHandler("RQ_MANY", async (request, parameter) => await RequestAndResponse.ResponseEx(request, pairs));
+
+            var reply = Host.SendRequestAsync(new ValueSet { { "RQ_MANY", "x" } });
+            Assert.True(reply.Wait(5000));
+            Assert.Equal(pairs.Count, reply.Result.Count);
+
+            Assert.True(RequestAndResponse.RequestEx(pairs).Wait(5000));
+            Assert.True(Host.Received.TryTake(out var message, 5000));
+            Assert.Equal(pairs.Count, message.Count);
+        }
+
+        [Fact]
         public void InstallStateMessagesReachTheHost()
         {
             InstallStateHelper.SendInstallingMessage();

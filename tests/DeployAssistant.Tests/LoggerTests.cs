@@ -1,5 +1,8 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using CALTETIX.Modern.Utilities.Assistant.Logging;
 using Xunit;
 
@@ -39,6 +42,41 @@ namespace DeployAssistant.Tests
             var log = AppEnvironment.LogWith("threshold marker");
             Assert.DoesNotContain("below threshold", log);
             Assert.DoesNotContain("logging off", log);
+        }
+
+        [Fact]
+        public void ExceptionIsLoggedWithItsTypeMessageAndStack()
+        {
+            Exception thrown;
+            try
+            {
+                throw new InvalidOperationException("broken state");
+            }
+            catch (Exception e)
+            {
+                thrown = e;
+            }
+            Logger.Log(thrown, "exception marker");
+
+            var log = AppEnvironment.LogWith("exception marker");
+            Assert.Contains("Exception: System.InvalidOperationException: broken state Stack: " + thrown.StackTrace, log);
+        }
+
+        [Fact]
+        public void TraceLoggerWritesEachEntryOnItsOwnLineInOneFile()
+        {
+            var logger = new TraceFileLogger("TraceLogs");
+            logger.Log(LogSeverity.Information, "first entry");
+            logger.Log(LogSeverity.Warning, "second entry");
+
+            var folder = Path.Combine(AppEnvironment.LocalFolder, "TraceLogs");
+            Assert.True(SpinWait.SpinUntil(() => Directory.Exists(folder)
+                && Directory.GetFiles(folder).Any(f => AppEnvironment.ReadShared(f).Contains("second entry")), 5000));
+            // The writer goes on running; it must keep to the one file.
+            Thread.Sleep(1500);
+            var file = Assert.Single(Directory.GetFiles(folder));
+            Assert.StartsWith("Log.Logger.", Path.GetFileName(file));
+            Assert.Equal(new[] { "first entry", "second entry" }, File.ReadAllLines(file).Select(line => line.Split('\t').Last()));
         }
     }
 }

@@ -1,7 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
+using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using GarneVel.DeployAssistant.IPC;
 using Windows.Storage;
 using Xunit;
@@ -36,6 +38,32 @@ namespace DeployAssistant.Tests
                 Assert.True(SpinWait.SpinUntil(() => exits == 2, 5000));
                 NamedPipeHelper.Instance.Finialize();
             }
+        }
+
+        [Fact]
+        public void EveryMessageSentBeforeTheCompanionListensArrives()
+        {
+            ApplicationData.Current.LocalSettings.Values["PackageSid"] = "S-1-15-2-4-5-6";
+            var name = $"Sessions\\{Process.GetCurrentProcess().SessionId}\\AppContainerNamedObjects\\S-1-15-2-4-5-6\\mypipe";
+            NamedPipeHelper.Instance.Initialize();
+            var senders = new[] { "one", "two" }.Select(message => Task.Run(() => NamedPipeHelper.Instance.SendMessage(message))).ToArray();
+            Thread.Sleep(500);
+            using (var companion = new NamedPipeServerStream(name, PipeDirection.InOut, 1))
+            {
+                companion.WaitForConnection();
+                Assert.True(Task.WaitAll(senders, 5000));
+                var reader = new StreamReader(companion);
+                Assert.Equal(new[] { "one", "two" }, new[] { reader.ReadLine(), reader.ReadLine() }.OrderBy(line => line));
+                NamedPipeHelper.Instance.Finialize();
+            }
+        }
+
+        [Fact]
+        public void SendMessageReturnsWhenConnectingFails()
+        {
+            ApplicationData.Current.LocalSettings.Values.Remove("PackageSid");
+            NamedPipeHelper.Instance.Initialize();
+            Assert.True(Task.Run(() => NamedPipeHelper.Instance.SendMessage("lost")).Wait(5000));
         }
     }
 }

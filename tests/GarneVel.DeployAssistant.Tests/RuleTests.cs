@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Reflection;
 using System.Threading;
 using Evritra.VantageService.Utilities.CollectionUtil;
@@ -9,6 +11,7 @@ using GarneVel.DeployAssistant.Contract;
 using GarneVel.DeployAssistant.Server;
 using GarneVel.DeployAssistant.Server.Agents;
 using GarneVel.DeployAssistant.Server.DeployAction;
+using GarneVel.DeployAssistant.Utils;
 using Xunit;
 
 namespace GarneVel.DeployAssistant.Tests
@@ -100,6 +103,55 @@ namespace GarneVel.DeployAssistant.Tests
             finally
             {
                 service.Stop();
+            }
+        }
+
+        [Fact]
+        public void GetResultAfterTheDeploymentEndedReturnsTheStoredResult()
+        {
+            Deployment.SetWebView2Version("131.0.2903.70");
+            var service = new RpcServer("8EEFA2E8-D033-4A08-A484-139C0B09371D");
+            Assert.True(service.Start((string request, out string response, uint pid) =>
+            {
+                response = new Response
+                {
+                    Payload = new DependencyContract.DependencyIsReadyResponse { IsReady = true, InstalledSvcVersion = "3.13.43.0" }.ToJson()
+                }.ToJson();
+                return true;
+            }));
+            try
+            {
+                var first = DeployCommandHandler.GetResult(null, response => { });
+                var second = DeployCommandHandler.GetResult(null, response => { });
+                Assert.Equal(ResponseType.Result, second.Type);
+                Assert.Equal(first.Payload, second.Payload);
+            }
+            finally
+            {
+                service.Stop();
+                Deployment.SetWebView2Version(null);
+            }
+        }
+
+        [Fact]
+        public void TrustRecordedBeforeAProcessStartedIsNotItsTrust()
+        {
+            var info = new ProcessStartInfo("sleep", "30") { UseShellExecute = false };
+            info.EnvironmentVariables.Remove("PACKAGE_FAMILY_NAME");
+            using (var unsigned = Process.Start(info))
+            {
+                try
+                {
+                    var cache = (ConcurrentDictionary<uint, Tuple<DateTime, bool>>)typeof(ProcessUtil)
+                        .GetField("ProcTrust", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                    // An earlier caller with the same id was trusted a minute ago.
+                    cache[(uint)unsigned.Id] = new Tuple<DateTime, bool>(DateTime.Now.AddMinutes(-1), true);
+                    Assert.False(ProcessUtil.IsTrusted((uint)unsigned.Id));
+                }
+                finally
+                {
+                    unsigned.Kill();
+                }
             }
         }
 

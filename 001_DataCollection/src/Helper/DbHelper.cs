@@ -61,6 +61,7 @@ namespace DataCollection.Helper
             catch (Exception ex)
             {
                 Logger.Log(Logger.LogSeverity.Error, "ExecuteSqlNonQuery has exception: " + ex.Message);
+                throw;
             }
             Logger.Log(Logger.LogSeverity.Info, "ExecuteSqlNonQuery end");
         }

@@ -32,9 +32,10 @@ namespace DataCollection.Utilities
                     return null;
                 }
 
-                retBytes = 
-                    _rijndael.CreateEncryptor().TransformFinalBlock(
-                        plainBytes, 0, plainBytes.Length);
+                using (var encryptor = _rijndael.CreateEncryptor())
+                {
+                    retBytes = encryptor.TransformFinalBlock(plainBytes, 0, plainBytes.Length);
+                }
             }
             catch (Exception ex)
             {
@@ -58,8 +59,10 @@ namespace DataCollection.Utilities
                     return null;
                 }
 
-                retBytes = _rijndael.CreateDecryptor().TransformFinalBlock(
-                    cipherBytes, 0, cipherBytes.Length);
+                using (var decryptor = _rijndael.CreateDecryptor())
+                {
+                    retBytes = decryptor.TransformFinalBlock(cipherBytes, 0, cipherBytes.Length);
+                }
             }
             catch (Exception ex)
             {

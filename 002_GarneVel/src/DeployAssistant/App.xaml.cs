@@ -693,11 +693,15 @@ namespace DeployAssistant
 
         public static void SendMessageToPipe(string msg)
         {
-            NamedPipeClientStream objclient = new NamedPipeClientStream(".", Constants.InstallPipeName, PipeDirection.Out, PipeOptions.None, TokenImpersonationLevel.None);
-            objclient.Connect();
-            StreamWriter writer = new StreamWriter(objclient);
-            writer.AutoFlush = true;
-            writer.WriteLine(msg);
+            using (NamedPipeClientStream objclient = new NamedPipeClientStream(".", Constants.InstallPipeName, PipeDirection.Out, PipeOptions.None, TokenImpersonationLevel.None))
+            {
+                objclient.Connect();
+                using (StreamWriter writer = new StreamWriter(objclient))
+                {
+                    writer.AutoFlush = true;
+                    writer.WriteLine(msg);
+                }
+            }
         }
 
 
@@ -735,8 +739,20 @@ namespace DeployAssistant
             Logger.Log(LogSeverity.Information, $"StartInstalling.Entry");
             Logger.Log(LogSeverity.Information, $"Wait SettingsDependency launch ...");
 
+            // The installer is given two minutes to start; a request that started nothing ends
+            // here as a canceled install.
+            var launchWait = Stopwatch.StartNew();
             while (!InstallStateHelper.RetriveProcessStatus())
             {
+                if (launchWait.Elapsed > TimeSpan.FromMinutes(2))
+                {
+                    Logger.Log(LogSeverity.Information, $"library install did not start");
+                    if (!unComplete)
+                    {
+                        showMainPage = MainPageType.Show;
+                    }
+                    return;
+                }
                 Thread.Sleep(500);
             }
 

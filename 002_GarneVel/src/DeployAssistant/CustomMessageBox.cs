@@ -115,6 +115,8 @@ namespace DeployAssistant
                     key_target = regLocal.CreateSubKey(key, true);
                 }
                 key_target?.SetValue(item, defValue);
+                key_target?.Dispose();
+                regLocal?.Dispose();
             }
             catch { }
         }
@@ -355,6 +357,8 @@ namespace DeployAssistant
                     // against int, and the catch then returns the default.
                     defValue = (T)key_target.GetValue(item, defValue);
                 }
+                key_target?.Dispose();
+                regLocal?.Dispose();
             }
             catch { }
             return defValue;

@@ -58,6 +58,7 @@ namespace DeployAssistant
             //Thememode設定取得
             bool b = DeployAssistant.WinFormMessageBox.IsCommercial();
             int m = DeployAssistant.WinFormMessageBox.GetUseThememode();
+            DoubleBuffered = true;
             // The timer is only needed when following the Windows setting. A commercial machine is
             // always light, and a non-zero thememode fixes the theme, so neither can change while
             // the box is open.
@@ -74,7 +75,6 @@ namespace DeployAssistant
 
             // Subscribed only on the polling path, because only there is there a timer to stop.
             FormClosed += WinFormMessageBox_FormClosed;
-            DoubleBuffered = true;
         }
 
         private void WinFormMessageBox_FormClosed(object sender, FormClosedEventArgs e)
@@ -368,6 +368,8 @@ namespace DeployAssistant
             {
                 buttonPanel.Controls.Add(btnOk);
                 btnOk.Click += (s, e) => { Result = DialogResult.OK; Close(); };
+                // The title-bar close button answers only here, and answers OK as well.
+                closeButton.Click += (s, e) => Result = DialogResult.OK;
             }
 
             // ベース部品への登録
@@ -397,7 +399,11 @@ namespace DeployAssistant
                 {
                     // Each line is measured with 12 padding spaces. The widest result sets the
                     // window width, and the tallest sets the row height.
-                    SizeF size = MeasureStringWidth(lines[i], new Font(strFamilyName, 8f), 12);
+                    SizeF size;
+                    using (var font = new Font(strFamilyName, 8f))
+                    {
+                        size = MeasureStringWidth(lines[i], font, 12);
+                    }
                     maxWidth = Math.Max(maxWidth, size.Width);
                     allHeight = Math.Max(allHeight, size.Height);
                 }
@@ -634,6 +640,9 @@ namespace DeployAssistant
                     // any other, is swallowed and defValue is returned.
                     defValue = (T)softRegKey.GetValue(item, defValue);
                 }
+                softRegKey?.Dispose();
+                softMachine?.Dispose();
+                softCurrentUser?.Dispose();
             }
             catch
             {

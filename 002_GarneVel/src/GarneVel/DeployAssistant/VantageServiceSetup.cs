@@ -36,15 +36,19 @@ namespace GarneVel.DeployAssistant
             EnsureQueuedSingleton();
 
             SystemSecureFolder.CreateFolder(TmpFolder);
+            try
+            {
+                SvcSetup.ExtractServiceCab(path, TmpFolder, VantageServiceInstallFolder, ref _svcInstallPath);
+                SvcSetup.ExtractAddinCab(path, TmpFolder);
 
-            SvcSetup.ExtractServiceCab(path, TmpFolder, VantageServiceInstallFolder, ref _svcInstallPath);
-            SvcSetup.ExtractAddinCab(path, TmpFolder);
+                RunInstallerHelper();
 
-            RunInstallerHelper();
-
-            InstallCatalogFile();
-
-            TryDeleteDirectory(TmpFolder);
+                InstallCatalogFile();
+            }
+            finally
+            {
+                TryDeleteDirectory(TmpFolder);
+            }
         }
 
         private static void InstallCatalogFile()
@@ -118,12 +122,12 @@ namespace GarneVel.DeployAssistant
                 var sessionManagerPath = @"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Session Manager";
                 var pendingFileRenameOperations =
                     Registry.GetValue(sessionManagerPath, "PendingFileRenameOperations", null) as string[];
-                // Filtering is by individual entry, and the source and target strings are separate
-                // entries in the list. Any entry containing "\Vantage" is dropped, including any
+                // The list holds source and target strings in pairs (the target of a delete is
+                // empty). A pair is dropped when either string contains "\Vantage", including any
                 // path segment that merely starts with it.
                 var updatedPendingFileRenameOperations = pendingFileRenameOperations
-                    ?.Where(item => !item.Contains(@"\VantageService")
-                                    && !item.Contains(@"\Vantage")).ToArray();
+                    ?.Where((item, index) => pendingFileRenameOperations.Skip(index - index % 2).Take(2)
+                        .All(entry => !entry.Contains(@"\VantageService") && !entry.Contains(@"\Vantage"))).ToArray();
                 if (updatedPendingFileRenameOperations != null)
                     Registry.SetValue(sessionManagerPath, "PendingFileRenameOperations",
                         updatedPendingFileRenameOperations, RegistryValueKind.MultiString);
@@ -150,14 +154,15 @@ namespace GarneVel.DeployAssistant
                 WindowStyle = ProcessWindowStyle.Hidden,
                 UseShellExecute = false
             };
-            var process = new Process
+            using (var process = new Process
             {
                 StartInfo = psi,
                 EnableRaisingEvents = true
-            };
-
-            process.Start();
-            process.WaitForExit();
+            })
+            {
+                process.Start();
+                process.WaitForExit();
+            }
         }
     }
 }

@@ -28,7 +28,8 @@ namespace GarneVel.DeployAssistant.IPC
         private static StreamWriter _writer = null;
         private static NamedPipeClientStream _client = null;
 
-        private AutoResetEvent _namedPipeReadyEvent;
+        private ManualResetEvent _namedPipeReadyEvent;
+        private readonly object _writeLock = new object();
 
         public event AppExitHandleDelegate AppExithandle;
 
@@ -39,8 +40,8 @@ namespace GarneVel.DeployAssistant.IPC
             {
                 _namedPipeReady = false;
                 // The event must exist before Start, since SendMessage waits on it while the pipe
-                // is not yet connected.
-                _namedPipeReadyEvent = new AutoResetEvent(false);
+                // is not yet connected. It stays set, so every waiting caller is released.
+                _namedPipeReadyEvent = new ManualResetEvent(false);
                 _waitingForReply = true;
                 Start();
             }
@@ -99,15 +100,19 @@ namespace GarneVel.DeployAssistant.IPC
                     Logger.Log(LogSeverity.Warning, "NamedPipeHelper.SendMessage empty message");
                     return;
                 }
-                // Blocks the caller until the pipe connects. If connection fails, the event is
-                // never set and this call waits with no timeout.
+                // Blocks the caller until the pipe connects or connecting fails; after a failure
+                // there is no writer and the message is dropped.
                 if (!_namedPipeReady)
                 {
                     _namedPipeReadyEvent.WaitOne();
                 }
                 Logger.Log(LogSeverity.Information, "NamedPipeHelper.PipeClientThread pipe is ready");
-                _writer?.WriteLine(msg);
-                _writer?.Flush();
+                // Callers released together write one at a time, so lines do not mix.
+                lock (_writeLock)
+                {
+                    _writer?.WriteLine(msg);
+                    _writer?.Flush();
+                }
             }
             catch(Exception e)
             {
@@ -162,6 +167,7 @@ namespace GarneVel.DeployAssistant.IPC
             catch (Exception e)
             {
                 Logger.Log(LogSeverity.Error, "NamedPipeHelper.PipeClientThread exception: " + e.Message);
+                _namedPipeReadyEvent.Set();
             }
 
             Logger.Log(LogSeverity.Information, "NamedPipeHelper.PipeClientThread end");

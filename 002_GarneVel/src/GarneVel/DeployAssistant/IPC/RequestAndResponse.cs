@@ -56,7 +56,7 @@ namespace GarneVel.DeployAssistant.IPC
                     }
 
                     ValueSet request = new ValueSet();
-                    requestPair.AsParallel().ForAll(pair =>
+                    requestPair.ToList().ForEach(pair =>
                     {
                         request.Add(pair.Key, pair.Value);
                     });
@@ -95,7 +95,7 @@ namespace GarneVel.DeployAssistant.IPC
                 ValueSet response = new ValueSet();
                 // Each dictionary key is added once, so the reply has exactly as many pairs as
                 // requestPair.
-                requestPair.AsParallel().ForAll(pair =>
+                requestPair.ToList().ForEach(pair =>
                 {
                     response.Add(pair.Key, pair.Value);
                 });

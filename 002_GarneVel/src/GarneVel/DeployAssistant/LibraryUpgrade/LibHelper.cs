@@ -66,6 +66,7 @@ namespace GarneVel.DeployAssistant.LibraryUpgrade
             {
                 Logger.Log(LogSeverity.Error, string.Format("EnableToken {0}", Marshal.GetLastWin32Error()));
             }
+            Utilities.NativeMethods.CloseHandle(htok);
         }
     }
 }

@@ -137,9 +137,12 @@ namespace GarneVel.DeployAssistant.Server
 
             using (new DisposeAction(MyCleanUp))
             {
-                if (!DeploymentThread.IsAlive)
+                lock (DeploymentThread)
                 {
-                    DeploymentThread.Start();
+                    if (DeploymentThread.ThreadState.HasFlag(System.Threading.ThreadState.Unstarted))
+                    {
+                        DeploymentThread.Start();
+                    }
                 }
 
                 DeploymentThread.Join();
@@ -211,8 +214,10 @@ namespace GarneVel.DeployAssistant.Server
             try
             {
                 Logger.Error("DeployAssist was notified to exit.");
-                var waitExitEvent = System.Threading.EventWaitHandle.OpenExisting("DeployAssistant.CD032E13-CC36-4770-B40D-BAA0450CF4C6", System.Security.AccessControl.EventWaitHandleRights.Modify);
-                waitExitEvent.Set();
+                using (var waitExitEvent = System.Threading.EventWaitHandle.OpenExisting("DeployAssistant.CD032E13-CC36-4770-B40D-BAA0450CF4C6", System.Security.AccessControl.EventWaitHandleRights.Modify))
+                {
+                    waitExitEvent.Set();
+                }
             }
             catch (Exception ex)
             {

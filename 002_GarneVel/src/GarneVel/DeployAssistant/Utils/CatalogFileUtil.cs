@@ -84,7 +84,7 @@ namespace GarneVel.DeployAssistant.Utils
             public static extern IntPtr CryptCATAdminAddCatalog([In] IntPtr catAdminHandle,
                 [In][MarshalAs(UnmanagedType.LPWStr)] string strFile,
                 [In][MarshalAs(UnmanagedType.LPWStr)] string strBase,
-                [In] long flags);
+                [In] int flags);
 
             [DllImport(WintrustDll, CharSet = CharSet.Unicode, SetLastError = true)]
             public static extern bool CryptCATAdminRemoveCatalog([In] IntPtr catAdminHandle,

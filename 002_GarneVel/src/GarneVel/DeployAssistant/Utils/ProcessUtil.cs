@@ -33,15 +33,17 @@ namespace GarneVel.DeployAssistant.Utils
             {
                 try
                 {
-                    var process = Process.Start(command, args);
-                    if (process == null)
+                    using (var process = Process.Start(command, args))
                     {
-                        return new Tuple<int, Exception>(-2, null);
-                    }
+                        if (process == null)
+                        {
+                            return new Tuple<int, Exception>(-2, null);
+                        }
 
-                    process.WaitForExit();
-                    Logger.Trace($"ExitCode of process: {command} {args} {process.ExitCode}");
-                    return new Tuple<int, Exception>(process.ExitCode, null);
+                        process.WaitForExit();
+                        Logger.Trace($"ExitCode of process: {command} {args} {process.ExitCode}");
+                        return new Tuple<int, Exception>(process.ExitCode, null);
+                    }
                 }
                 catch (Win32Exception ex)
                 {
@@ -61,7 +63,7 @@ namespace GarneVel.DeployAssistant.Utils
         /// </summary>
         public static int Execute(string command, string args = null, bool wait = false, int timeout = -1)
         {
-            var process = Process.Start(command, args);
+            using var process = Process.Start(command, args);
             Logger.Trace($"p:{process?.Id},wait:{wait}");
             if (!wait)
             {
@@ -91,7 +93,7 @@ namespace GarneVel.DeployAssistant.Utils
         /// </summary>
         public static int ExecuteAsAdministrator(string command, string args = null, bool wait = false, int timeout = -1)
         {
-            var process = new Process();
+            using var process = new Process();
             process.StartInfo.FileName = command;
             process.StartInfo.Arguments = args ?? string.Empty;
             process.StartInfo.UseShellExecute = true;
@@ -117,15 +119,16 @@ namespace GarneVel.DeployAssistant.Utils
         }
 
         /// <summary>
-        /// A positive result is reused for 30 minutes. Negative results are always checked again.
-        /// Any exception counts as untrusted.
+        /// A positive result is reused for 30 minutes while the process that holds the id started
+        /// before it was recorded. Negative results are always checked again. Any exception counts
+        /// as untrusted.
         /// </summary>
         public static bool IsTrusted(uint pid)
         {
             if (ProcTrust.ContainsKey(pid))
             {
                 var trustCache = ProcTrust[pid];
-                if (trustCache.Item2 && trustCache.Item1.AddMinutes(30) > DateTime.Now)
+                if (trustCache.Item2 && trustCache.Item1.AddMinutes(30) > DateTime.Now && StartedBefore(pid, trustCache.Item1))
                 {
                     return true;
                 }
@@ -159,11 +162,30 @@ namespace GarneVel.DeployAssistant.Utils
             return ret;
         }
 
+        /// <summary>
+        /// A process id is reused only after its process has ended, so a process that started
+        /// before the time is the one whose trust was recorded then.
+        /// </summary>
+        private static bool StartedBefore(uint pid, DateTime time)
+        {
+            try
+            {
+                using (var process = Process.GetProcessById((int)pid))
+                {
+                    return process.StartTime < time;
+                }
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         public static bool IsArmSystem()
         {
-            // A null handle is passed and only the native machine value is read; 0xAA64 is the
-            // ARM64 machine type.
-            NativeMethods.IsWow64Process2(IntPtr.Zero, out var _, out var nativeMachine);
+            // The current process's handle is passed and only the native machine value is read;
+            // 0xAA64 is the ARM64 machine type.
+            NativeMethods.IsWow64Process2(Process.GetCurrentProcess().Handle, out var _, out var nativeMachine);
             return nativeMachine == 0xAA64;
         }
     }

@@ -21,9 +21,8 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             _rootContainer = ApplicationData.Current.LocalSettings;
             DefaultLogPath = ApplicationData.Current.LocalFolder.Path + "\\" + "Logs";
 
-            // The path is built with backslashes, so splitting on '/' usually yields the whole
-            // path as a single container name.
-            var containerNames = DefaultLogPath.Split('/');
+            // The path is split on both separators, so each folder becomes a container.
+            var containerNames = DefaultLogPath.Split('\\', '/');
 
             if (containerNames.Any())
             {

@@ -8,6 +8,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
 
         static private string _baseFileName;
         static private TextFileLogger _instance;
+        static private readonly object _instanceLock = new object();
 
         /// <summary>
         /// Sets up the logger.
@@ -105,12 +106,16 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             get
             {
                 // Created lazily on first use, so Setup must set the base file name before the
-                // first enabled log call, or the package folder name is used instead.
-                if (_instance == null)
+                // first enabled log call, or the package folder name is used instead. The lock
+                // keeps concurrent first calls to one logger.
+                lock (_instanceLock)
                 {
-                    _instance = new TextFileLogger(@"Logs", _baseFileName);
+                    if (_instance == null)
+                    {
+                        _instance = new TextFileLogger(@"Logs", _baseFileName);
+                    }
+                    return _instance;
                 }
-                return _instance;
             }
         }
     }//end class Logger

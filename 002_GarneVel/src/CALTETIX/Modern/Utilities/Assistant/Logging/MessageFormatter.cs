@@ -23,10 +23,9 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             // If the exception is null, the result is an empty string, which is still written out.
             if (exeption != null)
             {
-                // The format string has five placeholders and is given six values, so the Message
-                // slot shows the exception type, the Exception slot shows its message, and the
-                // Stack slot shows the stack trace.
-                message = string.Format(LogMessageException, GetTimeStamp(), severity.ToString(), customMessage, exeption.GetType(), exeption.Message, exeption.StackTrace);
+                // The Exception slot shows the exception type and its message, and the Stack slot
+                // shows the stack trace.
+                message = string.Format(LogMessageException, GetTimeStamp(), severity.ToString(), customMessage, $"{exeption.GetType()}: {exeption.Message}", exeption.StackTrace);
             }
             return message;
         }

@@ -98,7 +98,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
         }
 
         readonly SemaphoreSlim _writeSmaphore = new SemaphoreSlim(1);
-        static string _logFilePath;
+        readonly string _logFilePath;
         StorageFile _logFile;
     }
 }

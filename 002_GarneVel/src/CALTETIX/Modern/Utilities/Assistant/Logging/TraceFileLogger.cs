@@ -13,7 +13,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
     /// </summary>
     public class TraceFileLogger : ILogger
     {
-        private static string LogFilePath = null;
+        private string LogFilePath = null;
         private static SemaphoreSlim _writeSemaphore = new SemaphoreSlim(1);
         private readonly string pathToLogDirectory;
         private ApplicationDataContainer _rootContainer;
@@ -35,6 +35,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             this.pathToLogDirectory = pathToLogDirectory;
 
             CreateLogFile(pathToLogDirectory);
+            Task.Run(WriteLogThread);
         }
 
         private void CreateLogFile(string pathToLogDirectory)
@@ -72,33 +73,29 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
                 }
             }
             // The file name uses the same 12-hour timestamp pattern as TextFileLogger, prefixed
-            // with LogFileNamePrefix.
-            LogFilePath = Path.Combine(pathToLogDirectory, string.Format("{0}.{1}.log", LogFileNamePrefix, DateTime.Now.ToString("yy_MM_dd-hh-mm_ss")));
+            // with LogFileNamePrefix. A relative directory lies in the local folder.
+            LogFilePath = Path.Combine(ApplicationData.Current.LocalFolder.Path, pathToLogDirectory, string.Format("{0}.{1}.log", LogFileNamePrefix, DateTime.Now.ToString("yy_MM_dd-hh-mm_ss")));
+            Directory.CreateDirectory(Path.GetDirectoryName(LogFilePath));
 
-            // This call is not awaited, and FailIfExists makes the operation fail if the file
-            // already exists.
-            ApplicationData.Current.LocalFolder.CreateFileAsync(LogFilePath, CreationCollisionOption.FailIfExists);
+            // Waits for the file, so a failure shows here; an existing file is kept.
+            ApplicationData.Current.LocalFolder.CreateFileAsync(LogFilePath, CreationCollisionOption.OpenIfExists).GetAwaiter().GetResult();
         }
 
         private ConcurrentQueue<string> LogMessages { get; set; }
 
-        /// <summary>
-        /// typeof(Logger).GetType() is the runtime type object's own type, so the prefix does not
-        /// name Logger.
-        /// </summary>
-        private string LogFileNamePrefix { get { string name = "Log." + typeof(Logger).GetType().AssemblyQualifiedName; return name; } }
+        private string LogFileNamePrefix { get { string name = "Log." + typeof(Logger).Name; return name; } }
 
         public void Log(LogSeverity severity, string message)
         {
-            // Each entry is tab-separated in the order severity, 12-hour time, message, with no
-            // line ending appended.
-            string entry = string.Format("{0}\t\t{1}\t\t{2}", severity.ToString(), DateTime.Now.ToString("hh:mm:ss"), message);
+            // Each entry is tab-separated in the order severity, 12-hour time, message, and ends
+            // the line.
+            string entry = string.Format("{0}\t\t{1}\t\t{2}\r\n", severity.ToString(), DateTime.Now.ToString("hh:mm:ss"), message);
             Log(entry);
         }
 
         public void Log(Exception ex, string message)
         {
-            string entry = string.Format("{0}\t\t{1}\t\t{2}\t\t{3}\r\n\t\t\t\t\t\t\t\t{4}", "Exception", DateTime.Now.ToString("hh:mm:ss"), ex.GetType(), message, ex.Message);
+            string entry = string.Format("{0}\t\t{1}\t\t{2}\t\t{3}\r\n\t\t\t\t\t\t\t\t{4}", "Exception", DateTime.Now.ToString("hh:mm:ss"), ex.GetType(), message, ex.Message) + "\r\n";
             Log(entry);
         }
 
@@ -119,18 +116,21 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
         }
 
         /// <summary>
-        /// This is an endless loop with no exit condition.
+        /// This is an endless loop with no exit condition. A log file that is gone is created
+        /// again, and the loop rests while nothing is queued.
         /// </summary>
         private async Task WriteLogThread()
         {
             while (true)
             {
-                // The returned operation object is compared with null rather than awaited.
-                if (ApplicationData.Current.LocalFolder.CreateFileAsync(LogFilePath, CreationCollisionOption.FailIfExists) != null)
+                if (!File.Exists(LogFilePath))
                 {
                     CreateLogFile(pathToLogDirectory);
                 }
-                await WriteLogEntriesToFileAsync();
+                if (!await WriteLogEntriesToFileAsync())
+                {
+                    await Task.Delay(100);
+                }
             }
         }
 
@@ -149,10 +149,11 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
                     LogMessages.TryDequeue(out entry);
                     if(entry != null)
                     {
-                        var file = StorageFile.GetFileFromPathAsync(LogFilePath);
+                        var file = await StorageFile.GetFileFromPathAsync(LogFilePath);
                         if(file != null)
                         {
-                            FileIO.AppendTextAsync(file.GetResults(), entry);
+                            await FileIO.AppendTextAsync(file, entry);
+                            wasWritten = true;
                         }
                     }
                     
@@ -166,7 +167,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             {
                 _writeSemaphore.Release();
             }
-            // The result is initialized to false and never set to true on any path.
+            // True only when an entry was appended to the file.
             return wasWritten;
         }
     }
