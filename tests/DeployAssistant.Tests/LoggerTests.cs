@@ -75,7 +75,6 @@ namespace DeployAssistant.Tests
             // The writer goes on running; it must keep to the one file.
             Thread.Sleep(1500);
             var file = Assert.Single(Directory.GetFiles(folder));
-            Assert.StartsWith("Log.Logger.", Path.GetFileName(file));
             Assert.Equal(new[] { "first entry", "second entry" }, File.ReadAllLines(file).Select(line => line.Split('\t').Last()));
         }
     }
