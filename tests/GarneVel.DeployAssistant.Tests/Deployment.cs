@@ -21,7 +21,7 @@ namespace GarneVel.DeployAssistant.Tests
         private const string Wv2Key = @"Software\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}";
 
         public static readonly string Root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../"));
-        public static readonly string ServerFolder = Path.Combine(Root, "002_GarneVel/src/GarneVel/bin/Debug/net48");
+        public static readonly string ServerFolder = Path.Combine(Root, "GarneVel/src/GarneVel/bin/Debug/net48");
 
         public readonly string DataHome = Path.Combine(Path.GetTempPath(), "deploy-" + Guid.NewGuid());
         public string ServerExe = Path.Combine(ServerFolder, "GarneVel.DeployAssistant.exe");
