@@ -508,10 +508,10 @@ namespace DeployAssistant
             // GetWindowRect gives physical pixels, so the dialog size is scaled up to pixels and
             // the result scaled back to WPF units. A 1000-pixel parent at x=0 with a 400-unit
             // dialog at 1.5 gives (1000-600)/2=200 pixels, which is 133.3 units.
-            double left = (double)rect.left + ((float)(rect.right - rect.left) - (this.Width * dpi)) / 2.0;
-            double top = (double)rect.top + ((float)(rect.bottom - rect.top) - (this.Height * dpi)) / 2.0;
-            this.Left = (double)(left / dpi);
-            this.Top = (double)(top / dpi);
+            double left = rect.left + ((rect.right - rect.left) - (this.Width * dpi)) / 2.0;
+            double top = rect.top + ((rect.bottom - rect.top) - (this.Height * dpi)) / 2.0;
+            this.Left = left / dpi;
+            this.Top = top / dpi;
         }
     }
 }

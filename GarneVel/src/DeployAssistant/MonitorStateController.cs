@@ -144,11 +144,9 @@ namespace DeployAssistant
         {
             try
             {
-                // WM_POWERBROADCAST
-                if (msg == 536)
+                if (msg == PowerUtility.WM_POWERBROADCAST)
                 {
-                    // PBT_POWERSETTINGCHANGE
-                    if (wParam.ToInt32() == 32787)
+                    if (wParam.ToInt32() == PowerUtility.PBT_POWERSETTINGCHANGE)
                     {
                         // lParam points to a POWERBROADCAST_SETTING only for the power setting
                         // change event, which is why the wParam check comes first.

@@ -257,7 +257,7 @@ namespace DeployAssistant
             Padding = new Padding(1);
             // The requested height is reduced by 1.25 and then scaled to the current DPI. For
             // example, 400 becomes 320, and at 120 DPI (scale 1.25) that is 400 again.
-            int height = (int)((float)Height / 1.25f);
+            int height = (int)(Height / 1.25f);
             Height = GetDpiScaleY(height);
 
 
@@ -411,7 +411,7 @@ namespace DeployAssistant
                 rowHeight = GetDpiScaleY(16);
                 // The row is at least the scaled 16 pixels, or the measured text height plus 4 if
                 // that is larger.
-                rowHeight = (int)Math.Max(allHeight + 4, rowHeight * 1.0f);
+                rowHeight = (int)Math.Max(allHeight + 4, rowHeight);
 
                 // メセージの行数
                 int nRows = (messagePanel.Height + rowHeight - 1) / rowHeight;

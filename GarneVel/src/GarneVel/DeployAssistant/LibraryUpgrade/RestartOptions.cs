@@ -9,26 +9,26 @@ namespace GarneVel.DeployAssistant.LibraryUpgrade
         /// <summary>
         /// LogOff option initiates log off action
         /// </summary>
-        LogOff = (int)0,
+        LogOff = 0,
         /// <summary>
         /// ShutDown option initiates shut down action
         /// </summary>
-        ShutDown = (int)1,
+        ShutDown = 1,
         /// <summary>
         /// Reboot option initiates reboot action
         /// </summary>
-        Reboot = (int)2,
+        Reboot = 2,
         /// <summary>
         /// PowerOff option initiates power off action
         /// </summary>
-        PowerOff = (int)8,
+        PowerOff = 8,
         /// <summary>
         /// Suspend option initiates suspend action
         /// </summary>
-        Suspend = (int)-1,
+        Suspend = -1,
         /// <summary>
         /// Hibernate option initiates hibernate action
         /// </summary>
-        Hibernate = (int)-2,
+        Hibernate = -2,
     }
 }
