@@ -22,11 +22,9 @@ namespace DeployAssistant
 
         private float GetDpiScaleY(float height)
         {
-            float dpiScaleX = 1.0f;
             float dpiScaleY = 1.0f;
             using (Graphics g = this.CreateGraphics())
             {
-                dpiScaleX = g.DpiX / 96f;
                 dpiScaleY = g.DpiY / 96f;
             }
 

@@ -29,17 +29,17 @@ namespace DeployAssistant
         /// </summary>
         public void Initialize()
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController Initialize begin");
+            Logger.Log(LogSeverity.Information, "MonitorStateController Initialize begin");
             try
             {
                 RegCallBack(System.Windows.Application.Current.MainWindow);
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController Initialize has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController Initialize has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController Initialize end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController Initialize end");
         }
 
         /// <summary>
@@ -48,7 +48,7 @@ namespace DeployAssistant
         /// </summary>
         public void Finialize()
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController Finialize begin");
+            Logger.Log(LogSeverity.Information, "MonitorStateController Finialize begin");
             try
             {
                 if (_hwndSource != null)
@@ -60,10 +60,10 @@ namespace DeployAssistant
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController Finialize has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController Finialize has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController Finialize end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController Finialize end");
         }
 
         /// <summary>
@@ -73,12 +73,12 @@ namespace DeployAssistant
         /// </summary>
         public void RegCallBack(Window window)
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController RegCallBack begin");
+            Logger.Log(LogSeverity.Information, "MonitorStateController RegCallBack begin");
             try
             {
                 if (window == null)
                 {
-                    Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController windows is null");
+                    Logger.Log(LogSeverity.Information, "MonitorStateController windows is null");
                     return;
                 }
 
@@ -96,10 +96,10 @@ namespace DeployAssistant
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController RegCallBack has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController RegCallBack has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController RegCallBack end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController RegCallBack end");
         }
 
         /// <summary>
@@ -108,32 +108,32 @@ namespace DeployAssistant
         /// </summary>
         public static void MonitorOff()
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController MonitorOff begin");
+            Logger.Log(LogSeverity.Information, "MonitorStateController MonitorOff begin");
             try
             {
                 NamedPipeHelper.Instance.SendMessage("monitor_off");
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController MonitorOff has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController MonitorOff has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController MonitorOff end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController MonitorOff end");
         }
 
         public static void MonitorOn()
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController MonitorOn begin");
+            Logger.Log(LogSeverity.Information, "MonitorStateController MonitorOn begin");
             try
             {
                 NamedPipeHelper.Instance.SendMessage("monitor_on");
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController MonitorOn has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController MonitorOn has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController MonitorOn end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController MonitorOn end");
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace DeployAssistant
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController PowerSettingHook has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController PowerSettingHook has exception: " + ex.Message);
             }
 
             return IntPtr.Zero;
@@ -175,7 +175,7 @@ namespace DeployAssistant
         /// </summary>
         private void ChangeMonitorState(int iData)
         {
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, string.Format("MonitorStateController ChangeMonitorState begin idate: {0}", iData));
+            Logger.Log(LogSeverity.Information, string.Format("MonitorStateController ChangeMonitorState begin idate: {0}", iData));
             try
             {
                 switch (iData)
@@ -192,10 +192,10 @@ namespace DeployAssistant
             }
             catch (Exception ex)
             {
-                Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Error, "MonitorStateController ChangeMonitorState has exception: " + ex.Message);
+                Logger.Log(LogSeverity.Error, "MonitorStateController ChangeMonitorState has exception: " + ex.Message);
             }
 
-            Logger.Log(CALTETIX.Modern.Utilities.Assistant.Logging.LogSeverity.Information, "MonitorStateController ChangeMonitorState end");
+            Logger.Log(LogSeverity.Information, "MonitorStateController ChangeMonitorState end");
         }
     }
 }

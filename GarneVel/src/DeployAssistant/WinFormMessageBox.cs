@@ -55,14 +55,13 @@ namespace DeployAssistant
             KeyPreview = true;
             this.KeyDown += Form1_KeyDown;
 
-            //Thememode設定取得
-            bool b = DeployAssistant.WinFormMessageBox.IsCommercial();
-            int m = DeployAssistant.WinFormMessageBox.GetUseThememode();
             DoubleBuffered = true;
+
+            //Thememode設定取得
             // The timer is only needed when following the Windows setting. A commercial machine is
             // always light, and a non-zero thememode fixes the theme, so neither can change while
             // the box is open.
-            if (b || m != 0)
+            if (IsCommercial() || GetUseThememode() != 0)
             {
                 return;
             }

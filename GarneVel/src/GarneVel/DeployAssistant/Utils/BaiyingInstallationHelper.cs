@@ -47,7 +47,6 @@ namespace GarneVel.DeployAssistant.Utils
             };
 
             var baseRegistryPath = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
-            String mkzRepoInstallPath = null;
             try
             {
                 foreach (string suffix in HistoricGUIDArray)
@@ -92,7 +91,7 @@ namespace GarneVel.DeployAssistant.Utils
                 LogUtil.Logger.Error(
                     "Failed to get Baiying installation path from registry. Error: " + e.Message);
             }
-            return mkzRepoInstallPath;
+            return null;
         }
     }
 }

@@ -78,11 +78,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             Log(messge);
         }
 
-        static TextFileLogger()
-        {
-        }
-
-        private async System.Threading.Tasks.Task<StorageFile> GenerateLogFile()
+        private async Task<StorageFile> GenerateLogFile()
         {
             StorageFile storageFile = null;
             try

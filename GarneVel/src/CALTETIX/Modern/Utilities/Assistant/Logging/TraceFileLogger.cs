@@ -83,7 +83,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
 
         private ConcurrentQueue<string> LogMessages { get; set; }
 
-        private string LogFileNamePrefix { get { string name = "Log." + typeof(Logger).Name; return name; } }
+        private string LogFileNamePrefix => "Log." + typeof(Logger).Name;
 
         public void Log(LogSeverity severity, string message)
         {
