@@ -29,7 +29,7 @@ namespace DeployAssistant.Tests
         {
             Assert.True(AppServiceHelper.Instance.AppServiceReady);
             object received = null;
-            AppServiceHelper.Instance.RegistryHandler("RQ_CHECK_INFO", async (request, parameter) =>
+            AppServiceHelper.Instance.RegisterHandler("RQ_CHECK_INFO", async (request, parameter) =>
             {
                 received = parameter;
                 await RequestAndResponse.ResponseEx(request, new Dictionary<string, string> { { "RQ_CHECK_INFO", "\"Show\"" } });
@@ -47,7 +47,7 @@ namespace DeployAssistant.Tests
         public void RequestsAndRepliesWithManyPairsKeepEveryPair()
         {
             var pairs = Enumerable.Range(0, 500).ToDictionary(i => "PAIR" + i, i => i.ToString());
-            AppServiceHelper.Instance.RegistryHandler("RQ_MANY", async (request, parameter) => await RequestAndResponse.ResponseEx(request, pairs));
+            AppServiceHelper.Instance.RegisterHandler("RQ_MANY", async (request, parameter) => await RequestAndResponse.ResponseEx(request, pairs));
 
             var reply = Host.SendRequestAsync(new ValueSet { { "RQ_MANY", "x" } });
             Assert.True(reply.Wait(5000));

@@ -44,18 +44,18 @@ namespace DataCollection.Helper
                 {
                     db.Open();
 
-                    SqliteCommand createTable = new SqliteCommand();
-                    createTable.Connection = db;
-                    createTable.CommandText = strCommand;
+                    SqliteCommand command = new SqliteCommand();
+                    command.Connection = db;
+                    command.CommandText = strCommand;
                     if (paramsDict != null)
                     {
                         foreach (KeyValuePair<string, object> entry in paramsDict)
                         {
-                            createTable.Parameters.AddWithValue(entry.Key, entry.Value);
+                            command.Parameters.AddWithValue(entry.Key, entry.Value);
                         }
                     }
 
-                    createTable.ExecuteNonQuery();
+                    command.ExecuteNonQuery();
                 }
             }
             catch (Exception ex)

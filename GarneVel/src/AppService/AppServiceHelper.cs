@@ -58,7 +58,7 @@ namespace AppService
             Logger.Log(LogSeverity.Information, "AppServiceHelper.Initialize end");
         }
 
-        public void RegistryHandler(string key,RequestHandler handle)
+        public void RegisterHandler(string key,RequestHandler handle)
         {
             // Initialize must run first, or the map is null. Dictionary.Add throws when the key is
             // a duplicate.

@@ -119,11 +119,11 @@ namespace DeployAssistant
                 Logger.Log(LogSeverity.Information, "App.OnStartup finish Init operation");
 
                 AppServiceHelper.Instance.Initialize();
-                AppServiceHelper.Instance.RegistryHandler("RES_UPGRADE_INFO", RetriveLibraryInfo);
-                AppServiceHelper.Instance.RegistryHandler("RES_RESTART", Restart);
-                AppServiceHelper.Instance.RegistryHandler("RQ_CHECK_INFO", CheckPackageInfo);
-                AppServiceHelper.Instance.RegistryHandler("RES_LOAD_INFO", RetriveLoadInfo);
-                AppServiceHelper.Instance.RegistryHandler("RES_MERGE_INFO", RetriveMergeInfo);
+                AppServiceHelper.Instance.RegisterHandler("RES_UPGRADE_INFO", RetriveLibraryInfo);
+                AppServiceHelper.Instance.RegisterHandler("RES_RESTART", Restart);
+                AppServiceHelper.Instance.RegisterHandler("RQ_CHECK_INFO", CheckPackageInfo);
+                AppServiceHelper.Instance.RegisterHandler("RES_LOAD_INFO", RetriveLoadInfo);
+                AppServiceHelper.Instance.RegisterHandler("RES_MERGE_INFO", RetriveMergeInfo);
                 AppServiceHelper.Instance.AppExithandle += new AppService.AppExitHandleDelegate(AppExit);
 
 

@@ -53,7 +53,7 @@ namespace DeployAssistant
 
             // KeyPreview lets the form see Y/N before the focused button does.
             KeyPreview = true;
-            this.KeyDown += Form1_KeyDown;
+            this.KeyDown += WinFormMessageBox_KeyDown;
 
             DoubleBuffered = true;
 
@@ -92,7 +92,7 @@ namespace DeployAssistant
             }
         }
 
-        private void Form1_KeyDown(object sender, KeyEventArgs e)
+        private void WinFormMessageBox_KeyDown(object sender, KeyEventArgs e)
         {
             // The Y/N shortcuts apply only to a Yes/No box, which is the only kind where btnCancel
             // is visible. On an OK box the keys are ignored.
@@ -447,8 +447,8 @@ namespace DeployAssistant
 
             // The Yes/No buttons share one width: the wider of the current button width and the
             // padded width of the "いいえ(N)" text.
-            SizeF okSize = MeasureStringWidth(btnCancel.Text, btnCancel.Font, 10);
-            float width = okSize.Width;
+            SizeF cancelSize = MeasureStringWidth(btnCancel.Text, btnCancel.Font, 10);
+            float width = cancelSize.Width;
             width = Math.Max(btnCancel.Width, width);
             int largeWidth = (int)width;
 

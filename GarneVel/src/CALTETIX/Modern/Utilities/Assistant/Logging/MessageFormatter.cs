@@ -8,7 +8,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
     public static class MessageFormatter
     {
         static readonly string LogMessageBrief = "Time: {0} Severity: {1} Message: {2} Stack: {3}\r\n";
-        static readonly string LogMessageBrief2 = "Time: {0} Severity: {1} Message: {2}\r\n";
+        static readonly string LogMessageBriefWithoutStack = "Time: {0} Severity: {1} Message: {2}\r\n";
         static readonly string LogMessageException = "Time: {0} Severity: {1} Message: {2} Exception: {3} Stack: {4}\r\n";
 
         /// <summary>Gets the formatted message for a log events.</summary>
@@ -47,7 +47,7 @@ namespace CALTETIX.Modern.Utilities.Assistant.Logging
             }
             else
             {
-                message = string.Format(LogMessageBrief2, GetTimeStamp(), severity.ToString(), customMessage);
+                message = string.Format(LogMessageBriefWithoutStack, GetTimeStamp(), severity.ToString(), customMessage);
             }
 
             return message;
