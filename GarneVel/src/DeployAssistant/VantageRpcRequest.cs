@@ -156,15 +156,15 @@ namespace DeployAssistant
             string strReturn = "";
 
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
-            MemoryStream stream1 = new MemoryStream();
-            serializer.WriteObject(stream1, obj);
+            MemoryStream stream = new MemoryStream();
+            serializer.WriteObject(stream, obj);
             // Rewinds after writing so the reader starts from the first byte of the JSON.
-            stream1.Position = 0;
-            StreamReader sr = new StreamReader(stream1, Encoding.UTF8);
+            stream.Position = 0;
+            StreamReader sr = new StreamReader(stream, Encoding.UTF8);
             strReturn = sr.ReadToEnd();
 
             sr.Dispose();
-            stream1.Dispose();
+            stream.Dispose();
 
             return strReturn;
         }
